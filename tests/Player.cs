@@ -19,6 +19,7 @@ namespace Yukar.Player.Tests
         public static readonly string Stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs"));
 
         private readonly Process process;
+        private readonly Thread reader;
         private readonly StringBuilder output = new StringBuilder();
         private readonly HashSet<string> answered = new HashSet<string>();
 
@@ -41,9 +42,15 @@ namespace Yukar.Player.Tests
                 info.EnvironmentVariables[pair[0]] = pair[1];
             }
             process = new Process { StartInfo = info };
-            process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
             process.Start();
-            process.BeginOutputReadLine();
+            reader = new Thread(() =>
+            {
+                for (string line; (line = process.StandardOutput.ReadLine()) != null;)
+                {
+                    lock (output) output.AppendLine(line);
+                }
+            });
+            reader.Start();
         }
 
         public string Output { get { lock (output) return output.ToString(); } }
@@ -109,8 +116,7 @@ namespace Yukar.Player.Tests
 
         public int Exit()
         {
-            Assert.True(process.WaitForExit(30000), "the player did not end:\n" + Output);
-            process.WaitForExit();
+            Assert.True(process.WaitForExit(30000) && reader.Join(10000), "the player did not end:\n" + Output);
             return process.ExitCode;
         }
 

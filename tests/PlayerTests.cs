@@ -16,11 +16,12 @@ namespace Yukar.Player.Tests
             Assert.True(at.All(i => i >= 0) && at.SequenceEqual(at.OrderBy(i => i)), string.Join(", ", lines) + " not in order in:\n" + output);
         }
 
-        private static void Ends(Player player)
+        /// <summary>Answers the one message shown and checks that the player ended before it printed notReached.</summary>
+        private static void Ends(Player player, string notReached)
         {
             player.Answer("");
             Assert.Equal(0, player.Exit());
-            Assert.DoesNotContain("createGameWindow", player.Output);
+            Assert.DoesNotContain(notReached, player.Output);
         }
 
         [Fact]
@@ -69,7 +70,7 @@ namespace Yukar.Player.Tests
             {
                 using (var player = new Player(Path.Combine(Player.Stubs, "sample"), option))
                 {
-                    Ends(player);
+                    Ends(player, "setMaximumResolution");
                 }
             }
         }
@@ -124,7 +125,7 @@ namespace Yukar.Player.Tests
             {
                 using (var player = new Player(folder))
                 {
-                    Ends(player);
+                    Ends(player, "addSystemShaders");
                 }
             }
         }
@@ -134,7 +135,7 @@ namespace Yukar.Player.Tests
         {
             using (var player = new Player(Path.Combine(Player.Stubs, "sample"), "", "MONO_REGISTRY_PATH=" + Player.NewFolder()))
             {
-                Ends(player);
+                Ends(player, "setMaximumResolution");
                 Assert.False(Directory.Exists(Path.Combine(player.Home, ".config")));
             }
         }
