@@ -95,10 +95,10 @@ namespace Yukar.Common
                         gameSettings = settings;
                     }
                 }
-                else if (line.Contains("=") && item != null)
+                else if (line.IndexOf('=') is var at && at >= 0 && item != null)
                 {
                     var target = item;
-                    var names = line.Substring(0, line.IndexOf('=')).Trim().Split('.');
+                    var names = line.Substring(0, at).Trim().Split('.');
                     for (var i = 0; target != null && i < names.Length; i++)
                     {
                         var field = target.GetType().GetField(names[i]);
@@ -112,8 +112,7 @@ namespace Yukar.Common
                         }
                         else
                         {
-                            var value = line.Substring(line.IndexOf('=') + 1).Trim();
-                            field.SetValue(target, Convert.ChangeType(value, field.FieldType, CultureInfo.InvariantCulture));
+                            field.SetValue(target, Convert.ChangeType(line.Substring(at + 1).Trim(), field.FieldType, CultureInfo.InvariantCulture));
                         }
                     }
                     if (target == null && strict)

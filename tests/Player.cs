@@ -102,7 +102,7 @@ namespace Yukar.Player.Tests
         }
 
         /// <summary>The window's client area as x, y, width, height on the screen.</summary>
-        public static int[] Geometry(string id)
+        private static int[] Geometry(string id)
         {
             var info = Run("xwininfo", "-id " + id);
             return new[] { "Absolute upper-left X", "Absolute upper-left Y", "Width", "Height" }
@@ -120,11 +120,14 @@ namespace Yukar.Player.Tests
             return process.ExitCode;
         }
 
-        /// <summary>Answers the sound notice, closes the game window and returns what was printed.</summary>
+        /// <summary>The game window's client area (x, y, width, height) that Play saw.</summary>
+        public int[] Shown { get; private set; }
+
+        /// <summary>Answers the sound notice, notes and closes the game window and returns what was printed.</summary>
         public string Play(string caption)
         {
             Answer("");
-            Window(caption);
+            Shown = Geometry(Window(caption));
             Close(caption);
             Assert.Equal(0, Exit());
             return Output;

@@ -29,11 +29,8 @@ namespace Yukar.Player.Tests
         {
             using (var player = new Player(Path.Combine(Player.Stubs, "sample")))
             {
-                player.Answer("");
-                var window = player.Window("Sample Game");
-                Assert.Equal(new[] { 960, 540 }, Player.Geometry(window).Skip(2));
-                Player.Close("Sample Game");
-                Assert.Equal(0, player.Exit());
+                player.Play("Sample Game");
+                Assert.Equal(new[] { 960, 540 }, player.Shown.Skip(2));
                 InOrder(player.Output, "enableVSync(True)", "GameMain(skipOpening: False) bgmVolume: 80, seVolume: 70, jumpAvailable: True",
                     "addTask(GameMain)", "run()", "Release()", "finalize()");
                 Assert.DoesNotContain("Init()", player.Output);
@@ -59,12 +56,9 @@ namespace Yukar.Player.Tests
         {
             using (var player = new Player(Path.Combine(Player.Stubs, "sample"), "/W=100,150"))
             {
-                player.Answer("");
-                var place = Player.Geometry(player.Window("Sample Game"));
-                Assert.InRange(place[0], 100, 110);
-                Assert.InRange(place[1], 150, 190);
-                Player.Close("Sample Game");
-                Assert.Equal(0, player.Exit());
+                player.Play("Sample Game");
+                Assert.InRange(player.Shown[0], 100, 110);
+                Assert.InRange(player.Shown[1], 150, 190);
             }
             foreach (var option in new[] { "/W=10", "/W=a,b" })
             {
@@ -108,10 +102,8 @@ namespace Yukar.Player.Tests
                 "defaultBgmVolume=30", "defaultSeVolume=40", "controlSettings.jumpPower=0", "visibleVirtualPad=true");
             using (var player = new Player(game))
             {
-                player.Answer("");
-                Assert.Equal(new[] { 0, 0, 1280, 800 }, Player.Geometry(player.Window("Wide Game")));
-                Player.Close("Wide Game");
-                Assert.Equal(0, player.Exit());
+                player.Play("Wide Game");
+                Assert.Equal(new[] { 0, 0, 1280, 800 }, player.Shown);
                 InOrder(player.Output, "createGameWindow(-1, -1, 1920, 1080, english: True)", "setWindowAspect(1.777778)", "fullScreenMode(True)",
                     "setEnableVirtualPad(True)", "GameMain(skipOpening: False) bgmVolume: 30, seVolume: 40, jumpAvailable: False");
             }
