@@ -57,8 +57,14 @@ namespace Yukar.Player
             // The engine mode flag is set globally before loading and is left set after this check
             // returns.
             Catalog.sEngineMode = true;
-            temp.load(stream, Catalog.OVERWRITE_RULES.ABSOLUTE, false);
-            stream.Close();
+            try
+            {
+                temp.load(stream, Catalog.OVERWRITE_RULES.ABSOLUTE, false);
+            }
+            finally
+            {
+                stream.Close();
+            }
 
             if (temp.getGameSettings() == null)
             {
