@@ -270,12 +270,12 @@ namespace Yukar.Player
                             // '.', "4" parses as major 4 and "6" as minor 6. A part that fails to
                             // parse leaves 0 from TryParse, not the 99 default.
                             var openGlVersions = new string(SharpKmy.Entry.getOpenGLVersion()).Split('.');
-                            var openGlMejor = 99;
+                            var openGlMajor = 99;
                             var openGlMinor = 99;
                             if (openGlVersions != null)
                             {
                                 if (openGlVersions.Length >= 1) {
-                                    int.TryParse(openGlVersions[0], out openGlMejor);
+                                    int.TryParse(openGlVersions[0], out openGlMajor);
                                 }
 
                                 if (openGlVersions.Length >= 2) {
@@ -285,7 +285,7 @@ namespace Yukar.Player
 
                             // glFinish is enabled only above 4.0, so 4.1 or 4.6 turns it on while
                             // 4.0 and 3.x leave it off.
-                            if ((openGlMejor > 4) || (openGlMejor == 4 && openGlMinor > 0)) {
+                            if ((openGlMajor > 4) || (openGlMajor == 4 && openGlMinor > 0)) {
                                 Program.enableGlFinish = true;
                             }
 
@@ -294,7 +294,7 @@ namespace Yukar.Player
                             // version of 3 or more passes, and lower versions ask again on Retry
                             // until Abort or Ignore is chosen.
                             while (!skipOpening) {
-                                if (openGlMejor >= 3)
+                                if (openGlMajor >= 3)
                                 {
                                     break;
                                 }
