@@ -122,7 +122,6 @@ namespace Yukar.Player
 
                     var skipOpening = false;
                     {
-                        var workLine = "";
                         var launchInfo = new LaunchInfo();
                         foreach (var cmd in commands)
                         {
@@ -159,7 +158,6 @@ namespace Yukar.Player
                             {
                                 skipOpening = true;
                             }
-                            workLine = workLine + " " + cmd;
                         }
                         
                         Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(langName, false);
