@@ -244,21 +244,21 @@ namespace Yukar.Player
                                 fullScreenMode(true);
                             }
 
-                            var os = catalog.getGameSettings();
-                            var cf = Config.Instance;
-                            setEnableVirtualPad(os.visibleVirtualPad);
-                            setUseVirtualPad(cf.IsUseVirtualPad);
+                            var gameSettings = catalog.getGameSettings();
+                            var config = Config.Instance;
+                            setEnableVirtualPad(gameSettings.visibleVirtualPad);
+                            setUseVirtualPad(config.IsUseVirtualPad);
                             // A pad that the game settings make visible is then hidden if the user
                             // config turns virtual pad use off; a pad the settings hide stays
                             // hidden whatever the config says.
-                            if (os.visibleVirtualPad)
+                            if (gameSettings.visibleVirtualPad)
                             {
-                                os.visibleVirtualPad = cf.IsUseVirtualPad;
+                                gameSettings.visibleVirtualPad = config.IsUseVirtualPad;
                             }
 
-                            if (os != null)
+                            if (gameSettings != null)
                             {
-                                if (os.vrEnabled)
+                                if (gameSettings.vrEnabled)
                                 {
                                     SharpKmyVr.Func.Init();
                                 }
