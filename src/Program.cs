@@ -235,7 +235,7 @@ namespace Yukar.Player
                             var w = catalog.getGameSettings().screenWidth;
                             var h = catalog.getGameSettings().screenHeight;
                             var hWnd = createGameWindow(windowX, windowY, w, h, langName == "en");
-                            setWindowAspect((float)w / (float)h);
+                            setWindowAspect((float)w / h);
 
                             // A game width larger than the primary screen starts in full screen,
                             // for example a 1920 wide game on a 1366 wide display.
